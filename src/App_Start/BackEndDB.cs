@@ -74,7 +74,7 @@ namespace BackEndTemplate.App_Start
             // ReturnDocument.After makes the caller get the incremented value, so an existing
             // counter at 100 returns 101.
             var options = new FindOneAndUpdateOptions<Counter> { ReturnDocument = ReturnDocument.After };
-            return Database.GetCollection<Counter>("counters").FindOneAndUpdate(x => x.name == name, update, options).counter;
+            return Database.GetCollection<Counter>("counters").FindOneAndUpdate<Counter>(x => x.name == name, update, options).counter;
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ using System.Web.Mvc;
 using BackEndTemplate.ApplicationServices;
 using BackEndTemplate.Models;
 using System.Threading.Tasks;
-using BackEndTemplate.MongoDB.Analytics;
 
 namespace BackEndTemplate.Controllers
 {

@@ -1,5 +1,4 @@
 using BackEndTemplate.Logger;
-using BackEndTemplate.Utils;
 using System.Web;
 
 namespace BackEndTemplate.Logger

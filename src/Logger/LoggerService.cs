@@ -1,6 +1,5 @@
 using BackEndTemplate.App_Start;
 using BackEndTemplate.Models;
-using BackEndTemplate.Utilities;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
