@@ -82,6 +82,7 @@ namespace BackEndTemplate.App_Start
         /// </summary>
         private class Counter
         {
+            [BsonRepresentation(BsonType.ObjectId)]
             public string _id { get; set; }
             public string name { get; set; }
             public int counter { get; set; }

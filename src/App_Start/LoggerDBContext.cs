@@ -30,7 +30,7 @@ namespace BackEndTemplate.App_Start
 
         public string MongoConnectionString = ConfigurationManager.AppSettings["mongoConnectionString"];
         public string MongoDatabaseName = "Middleware";
-        string MongoDatabaseCollectionName = "";
+        string MongoDatabaseCollectionName = ConfigurationManager.AppSettings["MiddlewareName"];
 
         public LoggerDBContext()
         {

@@ -239,8 +239,8 @@ namespace BackEndTemplate.ApplicationServices
                 var LdapUser = PrincipalManger.GetAUser(model.UserName);
                 if (LdapUser != null)
                 {
-                    var LDAPLoginSuccess1 = PrincipalManger.IsAuthenticated(model.UserName, model.Password);
-                    if (!LDAPLoginSuccess1)
+                    LDAPLoginSuccess = PrincipalManger.IsAuthenticated(model.UserName, model.Password);
+                    if (!LDAPLoginSuccess)
                     {
                         LogHelper.Log(LogTarget.File, "Invalid login attempt.");
                         responseObj = new ApiResponse();
@@ -291,8 +291,8 @@ namespace BackEndTemplate.ApplicationServices
                             {
                                 model = model
                             };
+                            return responseObj;
                         }
-                        return responseObj;
                     }
                     catch (Exception ex)
                     {

@@ -23,7 +23,17 @@ namespace BackEndTemplate.Controllers
         [HttpGet]
         public ActionResult GetAvailableUsers(string projectId)
         {
-            return null;
+            object res = new object();
+
+            try
+            {
+                res = _db.ProjectsCollection.Find(x => x._id == projectId).FirstOrDefault().users.Where(x => x.user_available).ToList();
+            }
+            catch (Exception ex)
+            {
+                res = new { res = 0, error = ex.Message };
+            }
+            return Json(res, JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost]

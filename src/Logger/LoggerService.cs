@@ -194,11 +194,10 @@ namespace BackEndTemplate.Logger
             var filter = filterBuilder.Empty;
             filter &= filterBuilder.Gte<DateTime>(r => r.logInfo.createdAt, parsedDate);
             long totalDocuments = _db.LoggerCollection.CountDocuments(filter);
-            // From here the filter also requires a backend status and a middleware status other
-            // than Success. So the count stored as the success figure is really the count of
-            // non-success responses.
+            // From here the filter also requires a backend status and a middleware status of
+            // Success, so the success figure counts the successful responses.
             filter &= filterBuilder.Ne(r => r.bkApi.responseStatus, null);
-            filter &= filterBuilder.Ne(r => r.mwApi.response.statusCode, Status.Success);
+            filter &= filterBuilder.Eq(r => r.mwApi.response.statusCode, Status.Success);
 
             var totalDocumentsSuccess = _db.LoggerCollection.CountDocuments(filter);
 

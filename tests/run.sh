@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Builds the tests, starts the MongoDB stand-in, slapd and aiosmtpd on 127.0.0.1 and runs the
+# tests under Mono with xunit.console; stops what it started when it ends.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+export RUN_DIR=${RUN_DIR:-$(mktemp -d)}
+trap 'kill $(jobs -p) 2>/dev/null; [ -f "$RUN_DIR/ldap/slapd.pid" ] && kill "$(cat "$RUN_DIR/ldap/slapd.pid")"' EXIT
+dotnet build "$root/tests/BackEndTemplate.Tests.csproj" -nologo -v q
+source "$root/stubs/services.sh"
+cd "$root/tests/bin/Debug/net48"
+mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" BackEndTemplate.Tests.dll -noshadow "$@"
