@@ -69,6 +69,23 @@ namespace BackEndTemplate.Tests
         }
 
         /// <summary>
+        /// The settings of the directory that directory.ldif fills.
+        /// </summary>
+        public static ActiveDirectorySettings DirectorySettings(ActiveDirectoryIdentityType identityType = ActiveDirectoryIdentityType.SamAccountName)
+        {
+            return new ActiveDirectorySettings
+            {
+                dnSearchBase = "DC=example,DC=com",
+                userSearchBase = "OU=Users,DC=example,DC=com",
+                groupDnSearchBase = "OU=Groups,DC=example,DC=com",
+                adminGroupName = "Admins",
+                agentGroupName = "Agents",
+                supervisorGroupName = "Supervisors",
+                userIdentityType = identityType
+            };
+        }
+
+        /// <summary>
         /// What aiosmtpd has printed of the mails it took, once it holds the text.
         /// </summary>
         public static string MailFor(string text)

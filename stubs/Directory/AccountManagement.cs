@@ -89,8 +89,7 @@ namespace System.DirectoryServices.AccountManagement
                 return false;
             try
             {
-                Connect(user.DistinguishedName, password).Disconnect();
-                return true;
+                return Use(user.DistinguishedName, password, connection => true);
             }
             catch (LdapException e) when (e.ResultCode == LdapException.INVALID_CREDENTIALS)
             {
@@ -98,30 +97,44 @@ namespace System.DirectoryServices.AccountManagement
             }
         }
 
-        internal LdapConnection Connect(string dn, string password)
+        private static readonly object Gate = new object();
+        private static LdapConnection _connection;
+
+        /// <summary>
+        /// Binds the process's one directory connection with the credentials and runs the work on
+        /// it. The connection stays open: under Mono, Novell's Disconnect can kill the process
+        /// from its reader thread.
+        /// </summary>
+        internal T Use<T>(string dn, string password, Func<LdapConnection, T> work)
         {
-            var server = ConnectedServer.Split(':');
-            var connection = new LdapConnection();
-            connection.Connect(server[0], int.Parse(server[1]));
-            connection.Bind(3, dn ?? "", password ?? "");
-            return connection;
+            lock (Gate)
+            {
+                try
+                {
+                    _connection.Bind(3, dn ?? "", password ?? "");
+                }
+                catch (Exception e) when (_connection == null || (e as LdapException)?.ResultCode == LdapException.CONNECT_ERROR)
+                {
+                    // None yet, or the server closed it: open a new one.
+                    var server = ConnectedServer.Split(':');
+                    _connection = new LdapConnection();
+                    _connection.Connect(server[0], int.Parse(server[1]));
+                    _connection.Bind(3, dn ?? "", password ?? "");
+                }
+                return work(_connection);
+            }
         }
 
         internal List<LdapEntry> Search(string searchBase, int scope, string filter)
         {
-            var connection = Connect(_userName, _password);
-            try
+            return Use(_userName, _password, connection =>
             {
                 var results = connection.Search(searchBase, scope, filter, null, false);
                 var entries = new List<LdapEntry>();
                 while (results.hasMore())
                     entries.Add(results.next());
                 return entries;
-            }
-            finally
-            {
-                connection.Disconnect();
-            }
+            });
         }
 
         internal LdapEntry FindOne(string searchBase, int scope, string filter)
@@ -300,15 +313,11 @@ namespace System.DirectoryServices.AccountManagement
         /// </summary>
         public void Save()
         {
-            var connection = Context.Connect(ConfigurationManager.AppSettings["DirectoryUser"], ConfigurationManager.AppSettings["DirectoryPassword"]);
-            try
+            Context.Use(ConfigurationManager.AppSettings["DirectoryUser"], ConfigurationManager.AppSettings["DirectoryPassword"], connection =>
             {
                 connection.Add(Entry);
-            }
-            finally
-            {
-                connection.Disconnect();
-            }
+                return true;
+            });
         }
     }
 

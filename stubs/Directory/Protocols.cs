@@ -56,6 +56,10 @@ namespace System.DirectoryServices.Protocols
 
         public LdapSessionOptions SessionOptions { get; } = new LdapSessionOptions();
 
+        /// <summary>
+        /// The connection is left for the server to close: under Mono, Novell's Disconnect can
+        /// kill the process from its reader thread.
+        /// </summary>
         public void Bind()
         {
             var connection = new Novell.Directory.Ldap.LdapConnection { SecureSocketLayer = SessionOptions.SecureSocketLayer };
@@ -67,11 +71,6 @@ namespace System.DirectoryServices.Protocols
             catch (Novell.Directory.Ldap.LdapException e)
             {
                 throw new LdapException(e.ResultCode, e.Message);
-            }
-            finally
-            {
-                if (connection.Connected)
-                    connection.Disconnect();
             }
         }
 
