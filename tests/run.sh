@@ -8,4 +8,7 @@ trap 'kill $(jobs -p) 2>/dev/null; [ -f "$RUN_DIR/ldap/slapd.pid" ] && kill "$(c
 dotnet build "$root/tests/BackEndTemplate.Tests.csproj" -nologo -v q
 source "$root/stubs/services.sh"
 cd "$root/tests/bin/Debug/net48"
-mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" BackEndTemplate.Tests.dll -noshadow "$@"
+status=0
+mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" BackEndTemplate.Tests.dll -noshadow -xml "$RUN_DIR/tests.xml" "$@" || status=$?
+sed -n 's/.* passed="\([0-9]*\)" failed="\([0-9]*\)".*/\1 passed, \2 failed/p' "$RUN_DIR/tests.xml"
+exit $status
