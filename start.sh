@@ -3,8 +3,6 @@
 # fastcgi-mono-server4), with the MongoDB stand-in, slapd and aiosmtpd beside it; Ctrl-C stops all.
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
-export RUN_DIR=${RUN_DIR:-$(mktemp -d)}
-trap 'kill $(jobs -p) 2>/dev/null; [ -f "$RUN_DIR/ldap/slapd.pid" ] && kill "$(cat "$RUN_DIR/ldap/slapd.pid")"' EXIT
 dotnet build "$root/src/BackEndTemplate.csproj" -nologo -v q
 source "$root/stubs/services.sh"
 cd "$RUN_DIR"

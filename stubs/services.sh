@@ -1,12 +1,12 @@
 #!/usr/bin/env bash
-# Starts, on 127.0.0.1, what the program and its tests need: the MongoDB stand-in (27017),
-# slapd as the directory (3890, an empty DC=example,DC=com) and aiosmtpd for mail (2525).
-# Each runs in the background until this shell's caller ends it; logs go to $RUN_DIR.
+# Sourced by start.sh and tests/run.sh: starts, on 127.0.0.1, what the program and its tests need:
+# the MongoDB stand-in (27017), slapd as the directory (3890, an empty DC=example,DC=com) and
+# aiosmtpd for mail (2525). Logs go to $RUN_DIR; all of them stop when the sourcing shell exits.
 set -euo pipefail
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
-RUN_DIR=${RUN_DIR:-$(mktemp -d)}
+export RUN_DIR=${RUN_DIR:-$(mktemp -d)}
 mkdir -p "$RUN_DIR"
-export RUN_DIR
+trap 'kill $(jobs -p) 2>/dev/null; [ -f "$RUN_DIR/ldap/slapd.pid" ] && kill "$(cat "$RUN_DIR/ldap/slapd.pid")"' EXIT
 
 wait_port() {
   for _ in $(seq 100); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0; sleep 0.1; done

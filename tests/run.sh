@@ -3,12 +3,10 @@
 # tests under Mono with xunit.console; stops what it started when it ends.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
-export RUN_DIR=${RUN_DIR:-$(mktemp -d)}
-trap 'kill $(jobs -p) 2>/dev/null; [ -f "$RUN_DIR/ldap/slapd.pid" ] && kill "$(cat "$RUN_DIR/ldap/slapd.pid")"' EXIT
 dotnet build "$root/tests/BackEndTemplate.Tests.csproj" -nologo -v q
 source "$root/stubs/services.sh"
 cd "$root/tests/bin/Debug/net48"
 status=0
 mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" BackEndTemplate.Tests.dll -noshadow -xml "$RUN_DIR/tests.xml" "$@" || status=$?
-sed -n 's/.* passed="\([0-9]*\)" failed="\([0-9]*\)".*/\1 passed, \2 failed/p' "$RUN_DIR/tests.xml"
+sed -n '/<assembly /s/.* passed="\([0-9]*\)" failed="\([0-9]*\)".*/\1 passed, \2 failed/p' "$RUN_DIR/tests.xml"
 exit $status
