@@ -31,7 +31,7 @@ namespace BackEndTemplate.Tests
             // The program's own start: routes and the per-request user manager.
             typeof(MvcApplication).GetMethod("Application_Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new MvcApplication(), null);
             var ldapadd = Process.Start(new ProcessStartInfo("ldapadd", "-c -x -H ldap://127.0.0.1:3890 -D CN=admin,DC=example,DC=com -w secret -f directory.ldif")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            { UseShellExecute = false, RedirectStandardOutput = true });
             ldapadd.StandardOutput.ReadToEnd();
             ldapadd.WaitForExit();
         }
