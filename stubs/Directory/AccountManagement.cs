@@ -111,18 +111,25 @@ namespace System.DirectoryServices.AccountManagement
             {
                 try
                 {
+                    if (_connection == null)
+                        Open();
                     _connection.Bind(3, dn ?? "", password ?? "");
                 }
-                catch (Exception e) when (_connection == null || (e as LdapException)?.ResultCode == LdapException.CONNECT_ERROR)
+                catch (LdapException e) when (e.ResultCode == LdapException.CONNECT_ERROR)
                 {
-                    // None yet, or the server closed it: open a new one.
-                    var server = ConnectedServer.Split(':');
-                    _connection = new LdapConnection();
-                    _connection.Connect(server[0], int.Parse(server[1]));
+                    // The server closed it: open a new one.
+                    Open();
                     _connection.Bind(3, dn ?? "", password ?? "");
                 }
                 return work(_connection);
             }
+        }
+
+        private void Open()
+        {
+            var server = ConnectedServer.Split(':');
+            _connection = new LdapConnection();
+            _connection.Connect(server[0], int.Parse(server[1]));
         }
 
         internal List<LdapEntry> Search(string searchBase, int scope, string filter)
