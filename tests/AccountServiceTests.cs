@@ -121,6 +121,17 @@ namespace BackEndTemplate.Tests
         }
 
         [Fact]
+        public async Task LoginThroughTheDirectoryAddsTheUserToAnInstalledProjectWithoutUsers()
+        {
+            new InstallerConfigService().AddNewInstallerConfig(new InstallerConfigModel { domain = "empty.test", chatBotId = "bot-empty", useLdap = true, ADSettings = TestSupport.DirectorySettings() });
+            var project = new Project { name = "P", chatbotId = "bot-empty" };
+            db.ProjectsCollection.InsertOne(project);
+
+            Assert.Equal((int)SignInStatus.Success, (int)TestSupport.Json(await Login("bob", "bob-pw", true, host: "empty.test"))["output"]["result"]);
+            Assert.Equal("agent", db.ProjectsCollection.Find(p => p._id == project._id).First().users.Single().role);
+        }
+
+        [Fact]
         public async Task LoginThroughTheDirectoryNeedsTheInstalledChatBotId()
         {
             Assert.StartsWith("the chatBotId is Empty", (await Login("carol", "carol-pw", true, host: "not-installed.test")).message);

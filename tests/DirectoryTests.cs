@@ -51,6 +51,22 @@ namespace BackEndTemplate.Tests
         }
 
         [Fact]
+        public void GetRoleSkipsAGroupNotFoundAndFallsBackToTheUsersGroupsInOrderOfRole()
+        {
+            var settings = TestSupport.DirectorySettings();
+            settings.adminGroupName = "Nobody";
+            Assert.Equal("agent", new LdapUserPrincipalManger(settings).GetRole("bob"));
+
+            // No group is under this search base, so the roles come from the user's own groups.
+            settings = TestSupport.DirectorySettings();
+            settings.groupDnSearchBase = "OU=Users,DC=example,DC=com";
+            settings.adminGroupName = "Leads";
+            var fallback = new LdapUserPrincipalManger(settings);
+            Assert.Equal("agent", fallback.GetRole("bob"));
+            Assert.Equal("admin", fallback.GetRole("erin"));
+        }
+
+        [Fact]
         public void UserDetailsAreTheEntrysValues()
         {
             Assert.Equal("alice@example.com", manager.GetUserEmail("alice"));

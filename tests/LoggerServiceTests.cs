@@ -63,6 +63,7 @@ namespace BackEndTemplate.Tests
             Assert.Equal(2, (int)Get(r => r.mwResponseStatus = "All Failure")["totalDocumentsCount"]);
             Assert.Equal(1, (int)Get(r => r.mwResponseStatus = "Failed")["totalDocumentsCount"]);
             Assert.Equal(0, (int)Get(r => r.startDate = DateTime.Today.AddDays(1).ToString("dd-MM-yyyy"))["totalDocumentsCount"]);
+            Assert.Equal(4, (int)Get(r => r.endDate = today)["totalDocumentsCount"]);
             Assert.Contains("amex", (string)Get(r => r.mwParamterSearch = "amex")["data"].Single()["mwApi"]["paramters"]);
 
             var page = Get(r => { r.pageSize = 3; r.pageNumber = 2; });
@@ -93,9 +94,9 @@ namespace BackEndTemplate.Tests
         }
 
         [Fact]
-        public async Task LogsAnalyticalRatesEachApiAgainstAllRequests()
+        public async Task LogsAnalyticalRatesEachApiAgainstItsOwnRequests()
         {
-            var logs = Enumerable.Repeat(Status.Success, 8).Select(s => Log("pay", s)).Concat(new[] { Log("bal", Status.Success), Log("bal", Status.Failed), Log("bal", Status.Error) });
+            var logs = Enumerable.Repeat(Status.Success, 8).Select(s => Log("pay", s)).Concat(new[] { Log("bal", Status.Success), Log("bal", Status.Failed), Log("bal", Status.Error), Log("low", Status.Success), Log("low", Status.Failed) });
 
             var analytics = await service.LogsAnalytical(Seed(logs.ToArray()), today);
             var pay = analytics.Single(a => a.apiName == "pay");
@@ -104,6 +105,13 @@ namespace BackEndTemplate.Tests
             Assert.Equal(8, pay.totalsuccess);
             Assert.Equal("Critical", bal.status);
             Assert.Equal(2, bal.totalFailure);
+            Assert.Equal("Critical", analytics.Single(a => a.apiName == "low").status);
+        }
+
+        [Fact]
+        public void FileLogTakesLinesFromManyThreadsAtOnce()
+        {
+            Parallel.For(0, 50, i => LogHelper.Log(LogTarget.File, "line " + i));
         }
 
         [Fact]

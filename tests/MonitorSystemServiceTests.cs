@@ -164,7 +164,7 @@ namespace BackEndTemplate.Tests
             Assert.Equal(new[] { "w1", "w2" }, (await service.GetBackends("7"))[0].servers.Select(s => s.name));
             Assert.Equal("a1", (await service.GetBackendInfo("7", "api")).servers.Single().name);
             var stick = TestSupport.Json((object)await service.GetStickTable("7", "web", "a", 1, 1));
-            Assert.Equal(3, (int)stick["totalitem"]);
+            Assert.Equal(2, (int)stick["totalitem"]);
             Assert.Equal("k1 a", (string)stick["stick"].Single());
 
             Assert.Equal(3, (await service.GetBackendsDown()).SelectMany(n => n.backends).Count());

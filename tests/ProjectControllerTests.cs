@@ -108,7 +108,7 @@ namespace BackEndTemplate.Tests
             async Task<object> Update(OperatingHour day) => ((System.Web.Mvc.JsonResult)await controller.UpdateProjectOperatingHours(id, true, "UTC", new List<OperatingHour> { day })).Data;
 
             Assert.Equal("OperatingHour is empty ...", ((ApiResponse)await Update(Day("8:00", "", "13:00", "17:00"))).message);
-            Assert.Null(await Update(Day("12:00", "8:00", "13:00", "17:00")));
+            Assert.Equal(Status.Failed, ((ApiResponse)await Update(Day("12:00", "8:00", "13:00", "17:00"))).statusCode);
             Assert.Equal("Kindly check OperatingHour they overlaped each other..", ((ApiResponse)await Update(Day("8:00", "14:00", "13:00", "17:00"))).message);
             Assert.False((bool)TestSupport.Json(await controller.OperatingHours(id))["output"]["result"]["activeOperatingHours"]);
         }

@@ -50,6 +50,13 @@ namespace BackEndTemplate.Tests
             var mail = TestSupport.MailFor(email);
             Assert.Contains("Invitation From Desk", mail);
             Assert.Contains("http://localhost/Account/Register", mail);
+
+            // An invitation to another project is kept as well, and its name is text in the mail.
+            var other = new Project { name = "Lab", users = new List<ProjectUser>() };
+            db.ProjectsCollection.InsertOne(other);
+            Assert.Equal("INVITE USER  * COMPLETE *", (string)TestSupport.Json(controller.InviteUser(email, "agent", other._id, "R&D <b>Lab</b>", 1, "chat", null))["message"]);
+            Assert.Equal(email, (string)TestSupport.Json(controller.GetPendingUsers(other._id)).Single()["email"]);
+            Assert.Contains("join R&amp;D &lt;b&gt;Lab&lt;/b&gt; .", TestSupport.MailFor("R&amp;D"));
         }
 
         [Fact]

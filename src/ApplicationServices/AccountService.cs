@@ -52,6 +52,8 @@ namespace BackEndTemplate.ApplicationServices
             var tempobj = await Task.Run(() =>
             {
                 var project = _db.ProjectsCollection.Find(x => x._id == projectId).FirstOrDefault();
+                if (project == null)
+                    return new ApiResponse { statusCode = Status.Failed, message = "Project not found" };
 
                 var users = project.users;
                 var data = new List<object>();
@@ -170,13 +172,15 @@ namespace BackEndTemplate.ApplicationServices
             if (Project == null)
             {
                 responseObj = new ApiResponse();
-                responseObj.statusCode = Status.Success;
+                responseObj.statusCode = Status.Failed;
                 responseObj.message = "Project not found";
 
                 return responseObj;
             }
 
-            var projectUser = Project.users.First(x=>x.id_user == userID);
+            var projectUser = Project.users.FirstOrDefault(x=>x.id_user == userID);
+            if (projectUser == null)
+                return new ApiResponse { statusCode = Status.Failed, message = "Project user not found" };
 
             var user = await UserManager.FindByIdAsync(userID);
 
@@ -497,6 +501,8 @@ namespace BackEndTemplate.ApplicationServices
             if (_project.users != null)
                 if (_project.users.Exists(x=>x.id_user == userId))
                     return;
+            if (_project.users == null)
+                _project.users = new List<ProjectUser>();
 
             _project.users.Add(new ProjectUser
             {

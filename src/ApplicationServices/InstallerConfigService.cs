@@ -65,7 +65,7 @@ namespace BackEndTemplate.ApplicationServices
             UpdateDefinition<InstallerConfigModel> updateAction = Builders<InstallerConfigModel>.Update.Set(x => x.ADSettings, ADSettings);
 
             var updateResult = _db.InstallerConfigCollection.UpdateOne(i => i.domain == domain, updateAction);
-            return updateResult.IsAcknowledged;
+            return updateResult.IsAcknowledged && updateResult.MatchedCount > 0;
         }
     }
 }

@@ -38,18 +38,22 @@ namespace BackEndTemplate.ApplicationServices
                     if (string.IsNullOrEmpty(userName) || string.IsNullOrEmpty(password))
                     {
                         LogHelper.Log(LogTarget.File, "test connection without usere name and password");
-                        LdapConnection con = new LdapConnection(new LdapDirectoryIdentifier(server, port));
-                        con.SessionOptions.SecureSocketLayer = UseSSL;
-                        con.Bind();
-                        return true;
+                        using (LdapConnection con = new LdapConnection(new LdapDirectoryIdentifier(server, port)))
+                        {
+                            con.SessionOptions.SecureSocketLayer = UseSSL;
+                            con.Bind();
+                            return true;
+                        }
                     }
                     else
                     {
                         LogHelper.Log(LogTarget.File, "test connection with user name and password");
-                        LdapConnection con = new LdapConnection(new LdapDirectoryIdentifier(server, port), new NetworkCredential(userName, password), AuthType.Basic);
-                        con.SessionOptions.SecureSocketLayer = UseSSL;
-                        con.Bind();
-                        return true;
+                        using (LdapConnection con = new LdapConnection(new LdapDirectoryIdentifier(server, port), new NetworkCredential(userName, password), AuthType.Basic))
+                        {
+                            con.SessionOptions.SecureSocketLayer = UseSSL;
+                            con.Bind();
+                            return true;
+                        }
                     }
                 }
                 catch (LdapException ex)
@@ -68,20 +72,21 @@ namespace BackEndTemplate.ApplicationServices
                 LogHelper.Log(LogTarget.File, "test GroupIsFound :GroupDnSearchBase:" + GroupDnSearchBase);
                 LogHelper.Log(LogTarget.File, "test GroupIsFound :groupName:" + groupName);
 
-                using (var context = new PrincipalContext(ContextType.Domain, null, GroupDnSearchBase))
+                // The group keeps its context: a disposed one would fail the membership checks.
+                var context = new PrincipalContext(ContextType.Domain, null, GroupDnSearchBase);
+                GroupPrincipal Group = GroupPrincipal.FindByIdentity(context, groupName);
+                if (Group == null)
+                    return null;
+                LogHelper.Log(LogTarget.File, "test GroupIsFound :groupName:" + Group.Name);
+                foreach (Principal prin in Group.Members)
                 {
-                    GroupPrincipal Group = GroupPrincipal.FindByIdentity(context, groupName);
-                    LogHelper.Log(LogTarget.File, "test GroupIsFound :groupName:" + Group.Name);
-                    foreach (Principal prin in Group.Members)
+                    if (prin is UserPrincipal)
                     {
-                        if (prin is UserPrincipal)
-                        {
-                            LogHelper.Log(LogTarget.File, "user in group" + prin.Name);
-                            LogHelper.Log(LogTarget.File, "user in group" + prin.UserPrincipalName);
-                        }
+                        LogHelper.Log(LogTarget.File, "user in group" + prin.Name);
+                        LogHelper.Log(LogTarget.File, "user in group" + prin.UserPrincipalName);
                     }
-                    return Group;
                 }
+                return Group;
 
             }
             catch (LdapException lex)
@@ -131,6 +136,9 @@ namespace BackEndTemplate.ApplicationServices
                     }
                 }
             }
+            src.Dispose();
+            ds.Dispose();
+            de.Dispose();
         }
         internal void GetAllUsers(string UserDnSearchBase)
         {
@@ -145,6 +153,9 @@ namespace BackEndTemplate.ApplicationServices
             {
                 LogHelper.Log(LogTarget.File, r.Properties["name"][0].ToString());
             }
+            src.Dispose();
+            ds.Dispose();
+            de.Dispose();
         }
         private DirectorySearcher BuildUserSearcher(DirectoryEntry de)
         {
@@ -198,6 +209,8 @@ namespace BackEndTemplate.ApplicationServices
         public bool IsAuthenticated(string userName, string Password)
         {
             Boolean isAutheticated = true;
+            if (string.IsNullOrEmpty(Password))
+                return false;
             try
             {
                 using (var context = new PrincipalContext(ContextType.Domain, null, _ADSettings.userSearchBase))
@@ -297,7 +310,8 @@ namespace BackEndTemplate.ApplicationServices
                     }
                     //test if is a member of parent groups
                     //for a child ou
-                    PrincipalSearchResult<Principal> result = UserPrincipal.GetAuthorizationGroups();
+                    // Ordered admin, agent, supervisor, so the highest role among the groups wins.
+                    var result = UserPrincipal.GetAuthorizationGroups().OrderBy(g => g.Name == _ADSettings.adminGroupName ? 0 : g.Name == _ADSettings.agentGroupName ? 1 : 2).ToList();
                     LogHelper.Log(LogTarget.File, "ldap user groups" + result.ToString());
 
                     for (int i = 0; i < result.Count(); i++)
@@ -308,7 +322,7 @@ namespace BackEndTemplate.ApplicationServices
                              || result.ElementAt(i).Name == _ADSettings.agentGroupName
                              || result.ElementAt(i).Name == _ADSettings.supervisorGroupName)
                         {
-                            return result.ElementAt(i).Name;
+                            return result.ElementAt(i).Name == _ADSettings.adminGroupName ? "admin" : result.ElementAt(i).Name == _ADSettings.agentGroupName ? "agent" : "supervisor";
                         }
                     }
 

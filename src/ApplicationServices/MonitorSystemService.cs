@@ -554,15 +554,14 @@ namespace BackEndTemplate.ApplicationServices
                 }
             }
 
-            // totalitem is counted before the key filter, so it covers the whole sticky table, not
-            // only the matches.
-            int totalitemCount = Stick.Count;
-
             if (!string.IsNullOrEmpty(keySearch))
             {
                 // Matching is a case-sensitive substring test on each entry.
                 Stick = Stick.Where(a => a.Contains(keySearch)).ToList();
             }
+
+            // totalitem is counted after the key filter, so it covers only the matches.
+            int totalitemCount = Stick.Count;
 
             Stick = Stick.Skip(skip).Take(limit).ToList();
 

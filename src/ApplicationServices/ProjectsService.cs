@@ -213,11 +213,11 @@ namespace BackEndTemplate.ApplicationServices
                         var operatingHoursPmStartDate = DateTime.ParseExact(OperatingHourPerDay.operatingHoursPmStart, "H:mm", null);
                         var operatingHoursPmEndDate = DateTime.ParseExact(OperatingHourPerDay.operatingHoursPmEnd, "H:mm", null);
                         if (DateTime.Compare(operatingHoursAmStartDate, operatingHoursAmEndDate) >= 0)
-                            return null;
+                            return new ApiResponse { statusCode = Status.Failed, message = "OperatingHour start must be before its end ..." };
 
                         if (DateTime.Compare(operatingHoursPmStartDate, operatingHoursPmEndDate) >= 0)
 
-                            return null;
+                            return new ApiResponse { statusCode = Status.Failed, message = "OperatingHour start must be before its end ..." };
 
                         bool overlap =
                         DateTime.Compare(operatingHoursAmStartDate, operatingHoursPmEndDate) < 0

@@ -86,7 +86,7 @@ namespace BackEndTemplate.Controllers
                     projectId = projectId,
                     createdAt = DateTime.Now
                 };
-                var checkPendingUserEx = _db.PendingUsersCollection.Find(z => z.email == email).FirstOrDefault();
+                var checkPendingUserEx = _db.PendingUsersCollection.Find(z => z.email == email && z.projectId == projectId).FirstOrDefault();
                 if (checkPendingUserEx == null)
                 {
                     _db.PendingUsersCollection.InsertOne(pendingUser);
@@ -111,7 +111,7 @@ namespace BackEndTemplate.Controllers
         private void SendRegisterMail(string email, string project_name)
         {
             var strUrl = Url.Action("Register", "Account", new { }, Request.Url.Scheme);
-            mailServ.SendMail(email, "Invitation From " + project_name, "This is invitation mail to join " + project_name + " . join us Click  <a href=\"" + strUrl + "\">here</a>");
+            mailServ.SendMail(email, "Invitation From " + project_name, "This is invitation mail to join " + HttpUtility.HtmlEncode(project_name) + " . join us Click  <a href=\"" + strUrl + "\">here</a>");
         }
 
         [HttpPost]
@@ -277,9 +277,12 @@ namespace BackEndTemplate.Controllers
 
                     var update = Builders<Project>.Update.Set(x => x.users, users);
                     var _update = _db.ProjectsCollection.UpdateOne(x => x._id == projectId, update);
-
+                    res = new { res = true, message = "Status Changed !" };
                 }
-                res = new { res = true, message = "Status Changed !" };
+                else
+                {
+                    res = new { res = false, error = "project user Not found!" };
+                }
             }
             catch (Exception ex)
             {

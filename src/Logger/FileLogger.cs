@@ -11,17 +11,15 @@ namespace BackEndTemplate.Logger
     {
         public string DirPath = @"C:\inetpub\logs";
         public string projPath = @"C:\inetpub\logs\MonitorRunPach\";
+        private static readonly object fileLock = new object();
         public override void Log(string message)
         {
             if (!VerifyDir(DirPath)) return;
             if (!VerifyDir(projPath)) return;
-            // Day, month and year are joined without padding, so 1/11 and 11/1 of the same year
-            // both give "1112025"-style names that collide, e.g. day 1 month 11 and day 11 month
-            // 1.
-            string Logpath = DateTime.Now.Day.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Year.ToString() + "_Logs.txt";
-            // The lock belongs to this instance, and LogHelper builds a new instance per call, so
-            // concurrent calls do not share it.
-            lock (lockObj)
+            // Day and month are padded to two digits, so 1/11 and 11/1 of a year get different names.
+            string Logpath = DateTime.Now.ToString("ddMMyyyy", System.Globalization.CultureInfo.InvariantCulture) + "_Logs.txt";
+            // The lock is shared by every instance, as LogHelper builds a new one per call.
+            lock (fileLock)
             {
                 if (!File.Exists(projPath + Logpath))
                 {

@@ -6,8 +6,9 @@ namespace BackEndTemplate.Logger
     public static class LogHelper
     {
         /// <summary>
-        /// Replaced on every call, so it holds no state between calls.
+        /// Replaced on every call, so it holds no state between calls; each thread has its own.
         /// </summary>
+        [System.ThreadStatic]
         static LogBase logger = null;
 
 

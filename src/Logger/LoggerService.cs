@@ -146,9 +146,9 @@ namespace BackEndTemplate.Logger
             }
             if (!String.IsNullOrEmpty(loggerReq.endDate))
             {
-                // The end bound is midnight at the start of the end date, so logs written later
-                // that day are left out.
-                filter &= filterBuilder.Lte<DateTime>(r => r.logInfo.createdAt, ParseDateDDMMYYYY(loggerReq.endDate));
+                // The end bound is midnight at the start of the day after the end date, so the
+                // whole end day is included.
+                filter &= filterBuilder.Lt<DateTime>(r => r.logInfo.createdAt, ParseDateDDMMYYYY(loggerReq.endDate).AddDays(1));
             }
             if (!String.IsNullOrEmpty(loggerReq.requestId))
             {
@@ -255,10 +255,9 @@ namespace BackEndTemplate.Logger
             {
                 SuccessCount = Logs.Where(A => A.mwApi.apiName == item && A.mwApi.response.statusCode == Status.Success).Count();
                 FailureCount = Logs.Where(A => A.mwApi.apiName == item && A.mwApi.response.statusCode != Status.Success).Count();
-                // The failure rate divides by the total request count for every API, not by that
-                // API's own count. So an API is judged against all traffic: with 5 failures out of
-                // 200 logs in total, the rate is 2.5%.
-                status = GetApiStatus(TotalRequest, FailureCount);
+                // The failure rate divides by that API's own request count: with 5 failures out of
+                // 20 requests to it, the rate is 25%.
+                status = GetApiStatus(SuccessCount + FailureCount, FailureCount);
                 analytices.Add(new LogAnalytical
                 {
                     apiName = item,
