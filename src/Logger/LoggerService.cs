@@ -245,7 +245,6 @@ namespace BackEndTemplate.Logger
             List<LogAnalytical> analytices = new List<LogAnalytical>();
             var Logs = await _db.LoggerCollection.Find(filter).ToListAsync();
 
-            var TotalRequest = Logs.Count;
             // The distinct API names use the same filter as the loaded logs, so every name has at
             // least one matching log in the list.
             var ApiName = await _db.LoggerCollection.Distinct(a => a.mwApi.apiName, filter).ToListAsync();
