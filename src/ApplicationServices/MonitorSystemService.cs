@@ -299,7 +299,7 @@ namespace BackEndTemplate.ApplicationServices
             var _db = new MonitorSystemDB(projectId);
 
             // Only entries typed "archiving" are analysed. Deletion runs are handled separately.
-            FilterDefinition<Archiving> filter = Builders<Archiving>.Filter.Eq(x => x.type, "archiving"); ;
+            FilterDefinition<Archiving> filter = Builders<Archiving>.Filter.Eq(x => x.type, "archiving");
             var archiving = await _db.ArchivingCollection.Find(filter).ToListAsync();
 
             // Entries with the same createdTime collapse into one point, keeping the first counts.
@@ -318,7 +318,7 @@ namespace BackEndTemplate.ApplicationServices
             var _db = new MonitorSystemDB(projectId);
 
             // Only entries typed "deleting" are analysed here.
-            FilterDefinition<Archiving> filter = Builders<Archiving>.Filter.Eq(x => x.type, "deleting"); ;
+            FilterDefinition<Archiving> filter = Builders<Archiving>.Filter.Eq(x => x.type, "deleting");
             var archiving = await _db.ArchivingCollection.Find(filter).ToListAsync();
 
             var result =
@@ -1104,7 +1104,7 @@ namespace BackEndTemplate.ApplicationServices
                     NodeId = name.Split('-')[1].Last().ToString();
                     // Segments 2, 3 and 4 are rejoined as a date. ParseDateDDMMYYYY accepts them
                     // in either year-month-day or day-month-year order.
-                    Date = ParseDateDDMMYYYY(name.Split('-')[2].ToString() + "-" + name.Split('-')[3].ToString() + "-" + name.Split('-')[4].ToString());
+                    Date = ParseDateDDMMYYYY(name.Split('-')[2] + "-" + name.Split('-')[3] + "-" + name.Split('-')[4]);
 
                     // Only logs dated today or yesterday count as recent failures. Older
                     // collections are ignored.
@@ -1140,7 +1140,7 @@ namespace BackEndTemplate.ApplicationServices
                     // window, so every parseable collection is included.
                     string name = item.Replace(' ', '-');
                     string NodeId = name.Split('-')[1].Last().ToString();
-                    DateTime Date = ParseDateDDMMYYYY(name.Split('-')[2].ToString() + "-" + name.Split('-')[3].ToString() + "-" + name.Split('-')[4].ToString());
+                    DateTime Date = ParseDateDDMMYYYY(name.Split('-')[2] + "-" + name.Split('-')[3] + "-" + name.Split('-')[4]);
 
                     result.Add(new ApplicationLog
                     {
@@ -1176,11 +1176,11 @@ namespace BackEndTemplate.ApplicationServices
                 // yyyy-MM-dd is tried first and dd-MM-yyyy second. A string matching neither makes
                 // the second ParseExact throw FormatException to the caller. A null input returns
                 // today instead.
-                outputDate = DateTime.ParseExact(date, "yyyy-MM-dd", (IFormatProvider)culture);
+                outputDate = DateTime.ParseExact(date, "yyyy-MM-dd", culture);
             }
-            catch (FormatException fe)
+            catch (FormatException)
             {
-                outputDate = DateTime.ParseExact(date, "dd-MM-yyyy", (IFormatProvider)culture);
+                outputDate = DateTime.ParseExact(date, "dd-MM-yyyy", culture);
             }
             catch (ArgumentNullException)
             {
