@@ -39,10 +39,7 @@ namespace BackEndTemplate.App_Start
             var client = new MongoClient(MongoConnectionString);
             var database = client.GetDatabase("Log");
 
-            List<string> lstCollectionNames = new List<string>();
-
-            lstCollectionNames = database.ListCollectionNames().ToList();
-            return lstCollectionNames;
+            return database.ListCollectionNames().ToList();
         }
     }
 }

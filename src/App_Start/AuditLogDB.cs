@@ -27,8 +27,7 @@ namespace BackEndTemplate.App_Start
         {
             get
             {
-                var auditLogCollection = Database.GetCollection<AuditLog>("MonitorSysytem");
-                return auditLogCollection;
+                return Database.GetCollection<AuditLog>("MonitorSysytem");
             }
         }
     }

@@ -34,8 +34,7 @@ namespace BackEndTemplate.App_Start
         {
             get
             {
-                var collection = Database.GetCollection<ChatBotProject>(ChatbotCollectionName);
-                return collection;
+                return Database.GetCollection<ChatBotProject>(ChatbotCollectionName);
             }
         }
     }

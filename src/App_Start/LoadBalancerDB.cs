@@ -89,8 +89,7 @@ namespace BackEndTemplate.App_Start
         public List<string> GetDataBasesName()
         {
             MongoClient client = new MongoClient(MongoConnectionString);
-            var dbs = client.ListDatabaseNames().ToList();
-            return dbs.ToList<string>();
+            return client.ListDatabaseNames().ToList();
         }
 
     }
