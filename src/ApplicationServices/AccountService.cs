@@ -34,7 +34,7 @@ namespace BackEndTemplate.ApplicationServices
             {
                 userGroups = _db.GroupsCollection.Find(x => x.members.Contains(userId) && x.trashed != true).Project(g => g.name).ToList();
             }
-            catch (Exception es)
+            catch (Exception)
             {
                 return null;
             }
@@ -47,9 +47,7 @@ namespace BackEndTemplate.ApplicationServices
         public async Task<ApiResponse> GetUsers(string projectId, ApplicationUserManager UserManager)
         {
 
-            var responseObj = new ApiResponse();
-
-            var tempobj = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var project = _db.ProjectsCollection.Find(x => x._id == projectId).FirstOrDefault();
                 if (project == null)
@@ -86,23 +84,20 @@ namespace BackEndTemplate.ApplicationServices
                     };
                     data.Add(item);
                 }
-                var obj = new ApiResponse();
-
-                obj.statusCode = Status.Success;
-                obj.output = new
+                return new ApiResponse
                 {
-                    usersProject = data
+                    statusCode = Status.Success,
+                    output = new
+                    {
+                        usersProject = data
+                    }
                 };
-                responseObj = obj;
-                return responseObj;
             });
-            return tempobj;
         }
 
         public async Task<ApiResponse> TestCurrentUser(ApplicationUserManager UserManager)
         {
-            var responseObj = new ApiResponse();
-            var tempobj = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var generaluser = ConfigurationManager.AppSettings["UserGeneral"];
                 var user = UserManager.FindByNameAsync(generaluser).Result;
@@ -117,24 +112,20 @@ namespace BackEndTemplate.ApplicationServices
                     emailconfirmed = user.EmailAddressConfirmed
                 };
 
-                var obj = new ApiResponse();
-
-                obj.statusCode = Status.Success;
-                obj.output = new
+                return new ApiResponse
                 {
-                    User = CurrentUser
+                    statusCode = Status.Success,
+                    output = new
+                    {
+                        User = CurrentUser
+                    }
                 };
-                responseObj = obj;
-                return responseObj;
             });
-
-            return tempobj;
         }
 
         public async Task<ApiResponse> CurrentUser(ApplicationUserManager UserManager, string User)
         {
-            var responseObj = new ApiResponse();
-            var tempobj = await Task.Run(() =>
+            return await Task.Run(() =>
             {
 
                 var user = UserManager.FindByNameAsync(User).Result;
@@ -151,18 +142,15 @@ namespace BackEndTemplate.ApplicationServices
                     role = UserRole
                 };
 
-                var obj = new ApiResponse();
-
-                obj.statusCode = Status.Success;
-                obj.output = new
+                return new ApiResponse
                 {
-                    User = CurrentUser
+                    statusCode = Status.Success,
+                    output = new
+                    {
+                        User = CurrentUser
+                    }
                 };
-                responseObj = obj;
-                return responseObj;
             });
-
-            return tempobj;
         }
 
         public async Task<ApiResponse> GetProjectUser(string ProjectID, string userID,ApplicationUserManager UserManager)
@@ -326,8 +314,7 @@ namespace BackEndTemplate.ApplicationServices
             if (LDAPLoginSuccess)
             {
                 // This counts login failures towards account lockout
-                var app = await SignInManager.PasswordSignInAsync(AppUser.UserName, model.Password, model.RememberMe, shouldLockout: true);
-                result = app;
+                result = await SignInManager.PasswordSignInAsync(AppUser.UserName, model.Password, model.RememberMe, shouldLockout: true);
             }
             else
             {
@@ -350,9 +337,7 @@ namespace BackEndTemplate.ApplicationServices
                 }
                 // This counts login failures towards account lockout
 
-                var app = await SignInManager.PasswordSignInAsync(AppUser.UserName, model.Password, model.RememberMe, shouldLockout: true);
-
-                result = app;
+                result = await SignInManager.PasswordSignInAsync(AppUser.UserName, model.Password, model.RememberMe, shouldLockout: true);
             }
 
             responseObj = new ApiResponse();
@@ -385,8 +370,7 @@ namespace BackEndTemplate.ApplicationServices
             LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :RegisterLDAPUserInProject:" + user.EmailAddress);
             LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :RegisterLDAPUserInProject:" + user.FirstName);
             LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :RegisterLDAPUserInProject:" + user.LastName);
-            var userManager = UserManager;
-            userManager.PasswordValidator = new PasswordValidator
+            UserManager.PasswordValidator = new PasswordValidator
             {
                 RequiredLength = 4,
                 RequireNonLetterOrDigit = false,
@@ -403,17 +387,10 @@ namespace BackEndTemplate.ApplicationServices
 
                 return user;
             }
-            var responseObj = new ApiResponse();
             LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :RegisterLDAPUserInProject:result.false");
-            responseObj = new ApiResponse();
-            responseObj.statusCode = Status.Failed;
-            responseObj.message = "Invalid login attempt";
 
             foreach (var error in result.Errors)
             {
-                responseObj = new ApiResponse();
-                responseObj.statusCode = Status.Failed;
-                responseObj.message = "Invalid login attempt";
                 LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :RegisterLDAPUserInProject:error" + error);
             }
             return null;
@@ -436,8 +413,7 @@ namespace BackEndTemplate.ApplicationServices
             LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :UpdateLDAPUserInProject:" + user.FirstName);
             LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :UpdateLDAPUserInProject:" + user.LastName);
 
-            var userManager = UserManager;
-            userManager.PasswordValidator = new PasswordValidator
+            UserManager.PasswordValidator = new PasswordValidator
             {
                 RequiredLength = 4,
                 RequireNonLetterOrDigit = false,
@@ -476,18 +452,8 @@ namespace BackEndTemplate.ApplicationServices
             }
             if (!result.Succeeded)
             {
-                var responseObj = new ApiResponse();
-
-                responseObj.statusCode = Status.Failed;
-                responseObj.message = "Invalid login attempt";
-
                 foreach (var error in result.Errors)
                 {
-                    responseObj = new ApiResponse();
-
-                    responseObj.statusCode = Status.Failed;
-                    responseObj.message = error;
-
                     LogHelper.Log(LogTarget.File, "ldap currentLdapUser  :UpdateLDAPUserInProject:error" + error);
                 }
             }
@@ -511,9 +477,9 @@ namespace BackEndTemplate.ApplicationServices
                 role = role,
                 id_user = userId
             });
-            var projectupdatefilter = Builders<BackEndTemplate.Models.Project>.Update
+            var projectUpdate = Builders<BackEndTemplate.Models.Project>.Update
             .Set(x => x.users, _project.users);
-            _db.ProjectsCollection.UpdateOne(x => x._id == _project._id, projectupdatefilter);
+            _db.ProjectsCollection.UpdateOne(x => x._id == _project._id, projectUpdate);
             UserManager.AddToRole(userId, role);
         }
 
