@@ -135,7 +135,7 @@ namespace BackEndTemplate.ApplicationServices
         {
             var filter = Builders<Project>.Filter;
             var update = Builders<Project>.Update;
-            var project = _db.ProjectsCollection.UpdateOne(
+            _db.ProjectsCollection.UpdateOne(
                 filter.Eq(x => x._id, projectId),
                 update.Set(x => x.name, name));
               
@@ -255,17 +255,16 @@ namespace BackEndTemplate.ApplicationServices
 
             if (project==null)
             {
-                var z = new ApiResponse
+                return new ApiResponse
                 {
                     statusCode = Status.Error,
                     message = "project Not Found  "
                 };
-                return z;
 
             }
             var filter = Builders<Project>.Filter;
             var update = Builders<Project>.Update;
-                var result = _db.ProjectsCollection.UpdateOne(filter.Eq(x => x._id, projectId), update.Set(x => x.minUnservedQueue, MinUnservedQueue));
+                _db.ProjectsCollection.UpdateOne(filter.Eq(x => x._id, projectId), update.Set(x => x.minUnservedQueue, MinUnservedQueue));
                 var response = new ApiResponse
                 {
                     statusCode = Status.Success,

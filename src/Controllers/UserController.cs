@@ -220,7 +220,7 @@ namespace BackEndTemplate.Controllers
                     users.Remove(deletedUser);
 
                     var update = Builders<Project>.Update.Set(x => x.users, users);
-                    var _update = _db.ProjectsCollection.UpdateOne(x => x._id == projectId, update);
+                    _db.ProjectsCollection.UpdateOne(x => x._id == projectId, update);
                     res = new { res = true, response = deletedUser, error = "project user Deleted!" };
                 }
                 else
@@ -250,7 +250,7 @@ namespace BackEndTemplate.Controllers
                     projectUser.updatedAt = DateTime.Now;
 
                     var update = Builders<Project>.Update.Set(x => x.users, users);
-                    var _update = _db.ProjectsCollection.UpdateOne(x => x._id == projectID, update);
+                    _db.ProjectsCollection.UpdateOne(x => x._id == projectID, update);
                     res = new { res = true, response = projectUser, message = "update role" };
                 }
             }
@@ -276,7 +276,7 @@ namespace BackEndTemplate.Controllers
                     projectUser.user_available = user_available;
 
                     var update = Builders<Project>.Update.Set(x => x.users, users);
-                    var _update = _db.ProjectsCollection.UpdateOne(x => x._id == projectId, update);
+                    _db.ProjectsCollection.UpdateOne(x => x._id == projectId, update);
                     res = new { res = true, message = "Status Changed !" };
                 }
                 else
