@@ -221,19 +221,17 @@ namespace BackEndTemplate.ApplicationServices
         {
             var _db = new MonitorSystemDB();
 
-            var ServerCount = await _db.ServerStatsInfoCollection.Find("{ }").ToListAsync();
-
-            return ServerCount;
+            return await _db.ServerStatsInfoCollection.Find("{ }").ToListAsync();
         }
 
         public async Task<List<ServerStatsInfo>> GetServerStatsAlarm()
         {
             var _db = new MonitorSystemDB();
 
-            var ServerCount = await _db.ServerStatsInfoCollection.Find("{ }").ToListAsync();
+            var ServerStats = await _db.ServerStatsInfoCollection.Find("{ }").ToListAsync();
 
             var resultError = new List<ServerStatsInfo>();
-            foreach (var serverState in ServerCount)
+            foreach (var serverState in ServerStats)
             {
                 // The else-if chain adds a server at most once, even when memory and disks both
                 // raise alarms.
@@ -260,10 +258,10 @@ namespace BackEndTemplate.ApplicationServices
         {
             var _db = new MonitorSystemDB();
 
-            var ServerCount = await _db.ServerStatsInfoCollection.Find("{ }").ToListAsync();
+            var ServerStats = await _db.ServerStatsInfoCollection.Find("{ }").ToListAsync();
 
             var resultError = new List<ServerStatsInfo>();
-            foreach (var serverState in ServerCount)
+            foreach (var serverState in ServerStats)
             {
                 // The same single-add rule applies for the "Error" status.
                 if (serverState.memory.status == "Error")
@@ -614,9 +612,7 @@ namespace BackEndTemplate.ApplicationServices
                 .Set(a => a.globalLogsTime, globalLogsTime);
             // The update task is returned, not awaited, so the caller must await it to see a
             // failure.
-            var tasks = _dbLb.ConfigurationCollection.UpdateOneAsync(filterConfiguration, updateConfiguration);
-
-            return tasks;
+            return _dbLb.ConfigurationCollection.UpdateOneAsync(filterConfiguration, updateConfiguration);
         }
 
         public async Task<LogsFile> GetLogs(string dataBaseName, string backendName, string date)
@@ -939,15 +935,13 @@ namespace BackEndTemplate.ApplicationServices
 
             // The report's log statistics cover yesterday onward. The day is formatted dd-MM-yyyy,
             // which ParseDateDDMMYYYY accepts through its fallback.
-            DateTime DateA = DateTime.Now.Date;
-            DateA = DateA.AddDays(-1);
-            string DateNow = DateA.ToString("dd-MM-yyyy");
+            string yesterday = DateTime.Now.Date.AddDays(-1).ToString("dd-MM-yyyy");
             report.createdAt = DateTime.Now;
             report.applicationNode = ApplicationNode;
             report.mongDBNode = MongoNodes;
             report.backendsNodes = BackendsNodes;
             report.serverStatsInfo = ServerStatsInfo;
-            report.logStatistics = await GetLogFailure(DateNow);
+            report.logStatistics = await GetLogFailure(yesterday);
             return report;
         }
 
@@ -1063,11 +1057,9 @@ namespace BackEndTemplate.ApplicationServices
         private async Task<List<string>> listOfMWName()
         {
             var _db = new LoggerDBContext();
-            List<String> counters = new List<String>();
             // Middleware names come from the counters collection. Each name doubles as a logger
             // collection name.
-            counters = await _db.CountersCollection.Find("{ }").Project(a => a.middleWareName).ToListAsync();
-            return counters;
+            return await _db.CountersCollection.Find("{ }").Project(a => a.middleWareName).ToListAsync();
         }
 
         private DateTime ConvertDate()

@@ -21,9 +21,6 @@ namespace BackEndTemplate.Logger
             // The lock is shared by every instance, as LogHelper builds a new one per call.
             lock (fileLock)
             {
-                if (!File.Exists(projPath + Logpath))
-                {
-                }
                 using (StreamWriter w = File.AppendText(projPath + Logpath))
                 {
                     w.WriteLine(message);

@@ -59,10 +59,9 @@ namespace BackEndTemplate.Logger
         public async Task<List<string>> GetMiddlewareName()
         {
             LoggerDBContext _db = new LoggerDBContext();
-            var counters = new List<string> { };
-            counters = await _db.CountersCollection.Find(@"{}")
+            return await _db.CountersCollection.Find(@"{}")
                 .Project(a => a.middleWareName)
-                .ToListAsync(); return counters;
+                .ToListAsync();
         }
 
         /// <summary>
