@@ -100,10 +100,8 @@ namespace BackEndTemplate.ApplicationServices
         internal void GetAllGroups(string GroupDnSearchBase)
         {
 
-            SearchResultCollection src = null;
-            DirectorySearcher ds = null;
             DirectoryEntry de = new DirectoryEntry("LDAP://" + GroupDnSearchBase);
-            ds = new DirectorySearcher(de);
+            DirectorySearcher ds = new DirectorySearcher(de);
             ds.Sort = new SortOption("name", SortDirection.Ascending);
 
             ds.PropertiesToLoad.Add("name");
@@ -112,7 +110,7 @@ namespace BackEndTemplate.ApplicationServices
 
 
             ds.Filter = "(&(objectCategory=Group))";
-            src = ds.FindAll();
+            SearchResultCollection src = ds.FindAll();
             foreach (SearchResult r in src)
             {
                 if (r.Properties["name"].Count > 0)
@@ -142,13 +140,11 @@ namespace BackEndTemplate.ApplicationServices
         }
         internal void GetAllUsers(string UserDnSearchBase)
         {
-            SearchResultCollection src = null;
-            DirectorySearcher ds = null;
             DirectoryEntry de = new DirectoryEntry("LDAP://" + UserDnSearchBase);
-            ds = new DirectorySearcher(de);
+            DirectorySearcher ds = new DirectorySearcher(de);
 
             ds.Filter = "(&(objectCategory=User)(objectClass=person))";
-            src = ds.FindAll();
+            SearchResultCollection src = ds.FindAll();
             foreach (SearchResult r in src)
             {
                 LogHelper.Log(LogTarget.File, r.Properties["name"][0].ToString());
@@ -159,9 +155,7 @@ namespace BackEndTemplate.ApplicationServices
         }
         private DirectorySearcher BuildUserSearcher(DirectoryEntry de)
         {
-            DirectorySearcher ds = null;
-
-            ds = new DirectorySearcher(de);
+            DirectorySearcher ds = new DirectorySearcher(de);
 
             ds.PropertiesToLoad.Add("name");
             ds.PropertiesToLoad.Add("mail");
